@@ -49,6 +49,7 @@ public sealed class Plugin : BasePlugin
     internal static ConfigEntry<bool> AlarmDoorCall;
     internal static ConfigEntry<string> AlarmDoorCallAudienceSetting;
     internal static ConfigEntry<bool> ShowGlueGun;
+    internal static ConfigEntry<bool> ShowSentryAmmo;
     internal static ConfigEntry<bool> CustomReadySounds;
     internal static ConfigEntry<string> ReadySoundEvent;
     internal static ConfigEntry<float> ReadyHoldSeconds;
@@ -226,6 +227,10 @@ public sealed class Plugin : BasePlugin
         ShowGlueGun = Config.Bind("General", "ShowGlueGun", true,
             "Show the GlueGun charge read-out: the native burst shot count and the charge "
             + "time already accumulated, on one line, only while the charge is being held.");
+        ShowSentryAmmo = Config.Bind("General", "ShowSentryAmmo", true,
+            "Show the sentry tool read-out: current/cap from your own class-ammo pool "
+            + "while the sentry is carried, and the placed sentry's own ammo percentage "
+            + "while it is deployed.");
         CustomReadySounds = Config.Bind("General", "CustomReadySounds", true,
             "Use Assets/Audio/ready-sounds.json to choose the ready cue per timer (native Wwise "
             + "event, character voice line, or a local .wav). 'false' ignores the JSON and uses "
@@ -338,7 +343,7 @@ public sealed class Plugin : BasePlugin
         Log.LogInfo($"EquipmentTimers 1.1.17 loaded; read-only HUD labels left of "
             + $"the native equipment names; "
             + $"enabled={Enabled.Value}; melee={ShowMeleeCharge.Value}; reload={ShowReload.Value}"
-            + $"; scanner={ShowScanner.Value}; "
+            + $"; scanner={ShowScanner.Value}; sentry={ShowSentryAmmo.Value}; "
             + $"alarmDoorCall={(patchCount > 0 ? (AlarmDoorCallEnabled ? "on" : "off") : "attached-but-inert")}"
             + $" ({AlarmDoorAudience}); "
             + $"hold={ReadyHoldSeconds.Value:0.00}s; patches={(patchCount > 0 ? "applied" : "FAILED")}.");
@@ -392,9 +397,9 @@ public sealed class Plugin : BasePlugin
     }
 
     /// <summary>
-    /// Destroying the component triggers its OnDestroy, which shuts the TimerController down; the
-    /// sound player is shut down afterwards with errors ignored, and unloading always reports
-    /// success.
+    /// Destroying the component triggers its OnDestroy, which shuts the TimerController down, and
+    /// the labels are destroyed with it; the sound player is shut down afterwards with errors
+    /// ignored, and unloading always reports success.
     /// </summary>
     public override bool Unload()
     {
@@ -404,6 +409,7 @@ public sealed class Plugin : BasePlugin
             {
                 UnityEngine.Object.Destroy(_overlay);
             }
+            TimerController.DestroyRows();
         }
         catch (Exception ex)
         {
@@ -464,6 +470,8 @@ public sealed class Plugin : BasePlugin
                 return ShowScanner == null || ShowScanner.Value;
             case TimerKind.GlueGunCharge:
                 return ShowGlueGun == null || ShowGlueGun.Value;
+            case TimerKind.SentryAmmo:
+                return ShowSentryAmmo == null || ShowSentryAmmo.Value;
             default:
                 return false;
         }

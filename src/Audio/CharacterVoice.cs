@@ -9,6 +9,7 @@ using System;
 using Player;
 using SNetwork;
 using UnityEngine;
+using SelroTra.EquipmentTimers.Ui;
 
 namespace SelroTra.EquipmentTimers.Audio;
 

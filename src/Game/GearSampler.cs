@@ -25,8 +25,9 @@ internal static class GearSampler
             return TimerKind.None;
         }
 
-        // A tool can itself be reloadable; exactly one native cooldown wins. Turret and mine
-        // deployers get no timer, so they must not fall through to the generic clip branch.
+        // A tool can itself be reloadable; exactly one native cooldown wins. The sentry tool gets
+        // its ammo read-out and the mine deployer no timer, so neither falls through to the
+        // generic clip branch.
         if (item.TryCast<EnemyScanner>() != null)
         {
             return TimerKind.ScannerRecharge;
@@ -44,7 +45,7 @@ internal static class GearSampler
 
         if (item.TryCast<SentryGunFirstPerson>() != null)
         {
-            return TimerKind.None;
+            return TimerKind.SentryAmmo;
         }
 
         if (item.TryCast<MineDeployerFirstPerson>() != null)
@@ -330,6 +331,85 @@ internal static class GearSampler
         return true;
     }
 
+    /// <summary>
+    /// The sentry tool's read-out: the local player's own class-ammo pool (count and cap), and,
+    /// while the class slot is deployed, the placed sentry's own ammo and cap. Each read that
+    /// fails leaves its Known flag false; only a missing sentry tool cancels the sample.
+    /// </summary>
+    public static bool SampleSentry(ItemEquippable? item, PlayerAgent? player, float now, out TimerSample sample)
+    {
+        sample = new TimerSample { Kind = TimerKind.SentryAmmo, Now = now };
+        if (item == null || item.TryCast<SentryGunFirstPerson>() == null)
+        {
+            return false;
+        }
+
+        try
+        {
+            InventorySlotAmmo? pool = ReadLocalAmmoPool(player, InventorySlot.GearClass);
+            if (pool != null)
+            {
+                sample.PackAmmo = pool.BulletsInPack;
+                sample.PackAmmoKnown = sample.PackAmmo >= 0;
+                sample.PackAmmoCap = pool.BulletsMaxCap;
+                sample.PackAmmoCapKnown = sample.PackAmmoCap > 0;
+            }
+        }
+        catch
+        {
+            sample.PackAmmoKnown = false;
+            sample.PackAmmoCapKnown = false;
+        }
+
+        try
+        {
+            SNet_Player? owner = player == null ? null : player.Owner;
+            if (owner != null && PlayerBackpackManager.TryGetBackpack(owner, out PlayerBackpack backpack) &&
+                backpack != null && backpack.IsDeployed(InventorySlot.GearClass))
+            {
+                SentryGunInstance? sentry = FindDeployedSentryFor(backpack);
+                if (sentry != null)
+                {
+                    sample.SentryDeployed = true;
+                    sample.DeployedCap = sentry.AmmoMaxCap;
+                    sample.DeployedAmmo = sentry.Ammo;
+                    sample.DeployedAmmoKnown = true;
+                }
+            }
+        }
+        catch
+        {
+            sample.DeployedAmmoKnown = false;
+        }
+
+        sample.Active = sample.PackAmmoKnown || sample.SentryDeployed;
+        return true;
+    }
+
+    /// <summary>
+    /// The placed sentry whose owner is the backpack's owner, or null when none is in the level.
+    /// The caller checks the instance's own deployed flag and slot.
+    /// </summary>
+    public static SentryGunInstance? FindDeployedSentryFor(PlayerBackpack backpack)
+    {
+        SNet_Player? owner = backpack == null ? null : backpack.Owner;
+        if (owner == null)
+        {
+            return null;
+        }
+
+        foreach (SentryGunInstance sentry in Object.FindObjectsOfType<SentryGunInstance>())
+        {
+            SNet_Player? sentryOwner = sentry.Owner == null ? null : sentry.Owner.Owner;
+            if (sentryOwner != null && sentryOwner.Pointer == owner.Pointer)
+            {
+                return sentry;
+            }
+        }
+
+        return null;
+    }
+
     public static bool SampleGlueGun(ItemEquippable? item, float now, out TimerSample sample)
     {
         sample = new TimerSample { Kind = TimerKind.GlueGunCharge, Now = now };
@@ -410,6 +490,9 @@ internal static class GearSampler
                 break;
             case TimerKind.GlueGunCharge:
                 broken = SampleGlueGun(item, now, out sample);
+                break;
+            case TimerKind.SentryAmmo:
+                broken = SampleSentry(item, playerAgent, now, out sample);
                 break;
             default:
                 sample = new TimerSample { Kind = TimerKind.None, Now = now };

@@ -44,10 +44,13 @@ public static class SentryAmmoPolicy
 		int cap,
 		bool ammoKnown,
 		float ammo,
-		float instanceCap)
+		float instanceCap,
+		float costOfBullet = 0f)
 	{
 		bool ratioOk = TryRatio(currentKnown, current, capKnown, cap, out string ratio);
 		bool pctOk = TryPercentFromInstance(ammoKnown, ammo, instanceCap, out int percent);
+		// The instance count needs the cost per bullet; without it the count stays unknown.
+		bool countOk = TryInstanceRounds(ammoKnown, ammo, instanceCap, costOfBullet, out int rounds, out int capRounds);
 
 		if (!ratioOk && !pctOk)
 		{
@@ -58,7 +61,47 @@ public static class SentryAmmoPolicy
 		// "42%".
 		return SentryAmmoView.Deployed(
 			ratioOk ? ratio : null,
-			pctOk ? percent.ToString(CultureInfo.InvariantCulture) + "%" : null);
+			pctOk ? percent.ToString(CultureInfo.InvariantCulture) + "%" : null,
+			countOk ? rounds.ToString(CultureInfo.InvariantCulture) + "/" + capRounds.ToString(CultureInfo.InvariantCulture) : null);
+	}
+
+	/// <summary>
+	/// Converts the placed sentry's ammo and cap into whole rounds by its cost per bullet, e.g. ammo 30 and cap 120
+	/// at cost 1.5 give 20 of 80. Unknown or invalid ammo, a cap not above <see cref="RelativeTolerance"/>, a cost
+	/// that is not positive and finite, or a count past the int range give false.
+	/// </summary>
+	public static bool TryInstanceRounds(
+		bool ammoKnown,
+		float ammo,
+		float cap,
+		float costOfBullet,
+		out int rounds,
+		out int capRounds)
+	{
+		rounds = 0;
+		capRounds = 0;
+		if (!ammoKnown || float.IsNaN(ammo) || float.IsInfinity(ammo) || ammo < 0f)
+		{
+			return false;
+		}
+
+		if (float.IsNaN(cap) || float.IsInfinity(cap) || cap <= RelativeTolerance
+			|| float.IsNaN(costOfBullet) || float.IsInfinity(costOfBullet) || costOfBullet <= 0f)
+		{
+			return false;
+		}
+
+		// A partly paid bullet cannot be fired, so both counts round down.
+		double current = Math.Floor(ammo / (double)costOfBullet + RelativeTolerance);
+		double full = Math.Floor(cap / (double)costOfBullet + RelativeTolerance);
+		if (current > int.MaxValue || full > int.MaxValue)
+		{
+			return false;
+		}
+
+		rounds = (int)current;
+		capRounds = (int)full;
+		return true;
 	}
 
 	/// <summary>

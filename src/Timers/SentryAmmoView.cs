@@ -5,8 +5,11 @@ namespace SelroTra.EquipmentTimers.Timers;
 /// </summary>
 public readonly struct SentryAmmoView
 {
-	private SentryAmmoView(SentryAmmoMode mode, bool ratioKnown, string ratio, bool percentKnown, string percent)
+	private SentryAmmoView(SentryAmmoMode mode, bool ratioKnown, string ratio, bool percentKnown, string percent,
+		string instanceCount = null)
 	{
+		InstanceCountKnown = instanceCount != null;
+		InstanceCountText = instanceCount;
 		Mode = mode;
 		RatioKnown = ratioKnown;
 		RatioText = ratio;
@@ -24,6 +27,13 @@ public readonly struct SentryAmmoView
 
 	public string PercentText { get; }
 
+	/// <summary>
+	/// The placed sentry's own ammo in rounds, <c>rounds/capRounds</c>, when its cost per bullet is known.
+	/// </summary>
+	public bool InstanceCountKnown { get; }
+
+	public string InstanceCountText { get; }
+
 	public bool Visible => RatioKnown || PercentKnown;
 
 	/// <summary>
@@ -38,6 +48,6 @@ public readonly struct SentryAmmoView
 	/// <summary>
 	/// A null ratio or percent marks that part unknown; both null produces an invisible view.
 	/// </summary>
-	public static SentryAmmoView Deployed(string ratio, string percent) =>
-		new(SentryAmmoMode.Deployed, ratio != null, ratio, percent != null, percent);
+	public static SentryAmmoView Deployed(string ratio, string percent, string instanceCount = null) =>
+		new(SentryAmmoMode.Deployed, ratio != null, ratio, percent != null, percent, instanceCount);
 }

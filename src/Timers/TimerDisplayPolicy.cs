@@ -10,7 +10,7 @@ namespace SelroTra.EquipmentTimers.Timers;
 /// <summary>
 /// Pure display contract shaping the reload/scanner/melee/glue gun rows.
 /// </summary>
-public static class TimerDisplayPolicy
+public static partial class TimerDisplayPolicy
 {
     public static TimerRowView ForWeapon(
         TimerRowView trackerView,

@@ -84,5 +84,16 @@ namespace SelroTra.EquipmentTimers.Timers
         /// counts.
         /// </summary>
         public bool DeployedAmmoFromSync;
+        /// <summary>
+        /// Scanner fields apply to the ScannerRecharge kind: the base duration, the one after the
+        /// owner's cooldown modifier, and the native start time of the recharge.
+        /// </summary>
+        public bool ScannerStateKnown;
+        public float ScannerBaseDuration;
+        public float ScannerEffectiveDuration;
+        public bool ScannerModifierKnown;
+        public float ScannerStartTime;
+        public bool ScannerStartTimeKnown;
+        public bool RemainingKnown;
     }
 }

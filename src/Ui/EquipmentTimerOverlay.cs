@@ -1,6 +1,7 @@
 /*
  * Per-frame pump for the timers: Unity calls Awake, Update and OnDestroy on this injected
- * component, and each forwards to TimerController, passing the game clock on every frame.
+ * component, and each forwards to TimerController, passing the game clock on every frame; Update
+ * also drives the map page's sentry ammo.
  */
 using System;
 using UnityEngine;
@@ -34,6 +35,7 @@ public sealed class EquipmentTimerOverlay : MonoBehaviour
         try
         {
             TimerController.Tick(Time.time);
+            MapSentryAmmoOverlay.Tick(Time.time);
         }
         catch (Exception ex)
         {

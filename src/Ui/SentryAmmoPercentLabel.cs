@@ -330,6 +330,27 @@ internal sealed partial class SentryAmmoPercentLabel
         }
     }
 
+    /// <summary>
+    /// Moves the label under the row anchor's current parent when the row has moved; false when
+    /// the row has no parent or the move fails.
+    /// </summary>
+    private bool SyncParent(TextMeshPro rowAnchor)
+    {
+        try
+        {
+            Transform? parent = rowAnchor.transform.parent;
+            if (parent == null || _rect == null)
+                return false;
+            if (_rect.parent != parent)
+                _rect.SetParent(parent, false);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     private RectTransform? ParentRect()
     {
         try

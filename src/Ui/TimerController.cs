@@ -376,6 +376,58 @@ internal static partial class TimerController
     }
 
     /// <summary>
+    /// Keeps one row per HUD slot that holds a UI item, in Slots order: a new item row rebinds its
+    /// row, an emptied slot drops its row, and a slot that cannot be read keeps its last row. Runs
+    /// when the slots are dirty, a row is unbound, or every ProbeSeconds; the native ammo column
+    /// for the sentry percent is measured on the same pass.
+    /// </summary>
+    private static void ScanSlots(float now)
+    {
+        if (!_slotsDirty && RowsBound() && now < _nextSlotScan) return;
+        _nextSlotScan = now + ProbeSeconds;
+        var slots = _hud.m_inventorySlots;
+        if (slots == null)
+        {
+            ResetRows("no-slots");
+            return;
+        }
+        PUI_InventoryItem standard = null;
+        PUI_InventoryItem special = null;
+        for (var i = 0; i < Slots.Length; i++)
+        {
+            var slot = Slots[i];
+            if (!TryResolveSlot(slots, slot, i, out var item)) continue;
+            if (!TimerSlotRow.IsAlive(item))
+            {
+                RemoveRow(slot);
+                continue;
+            }
+            if (slot == Player.InventorySlot.GearStandard) standard = item;
+            if (slot == Player.InventorySlot.GearSpecial) special = item;
+            var row = FindRow(slot);
+            if (row == null)
+            {
+                row = new TimerSlotRow(slot);
+                Rows.Add(row);
+            }
+            if (row.UiItem != null && row.UiItem.Pointer == item.Pointer) continue;
+            row.RebindUiItem(item);
+            if (_log.HasInfoBudget) _log.Info($"[hud] slot {slot} row bound to {SafeName(item)}.");
+        }
+        _ammoColumnWorldX = MeasureNativeAmmoColumn(standard, special);
+        _slotsDirty = false;
+    }
+
+    /// <summary>
+    /// The map page's status lines share the controller's log budget; the text is built only when
+    /// the budget allows it.
+    /// </summary>
+    internal static void LogMapSentryDiagnostic(Func<string> message)
+    {
+        if (_log != null && _log.HasInfoBudget) _log.Info(message);
+    }
+
+    /// <summary>
     /// True only when every row has a UI item; an empty row list counts as bound.
     /// </summary>
     private static bool RowsBound()
@@ -558,6 +610,8 @@ internal static partial class TimerController
     /// </summary>
     private static void UpdateRows(float now)
     {
+        // Cleared every frame; only a successful percent Show while painting sets it again.
+        _percentPainted = false;
         var style = Plugin.Style;
         var policy = Plugin.Policy;
         // Label creation is admission-gated per frame; painting is deferred until every candidate has been
@@ -645,6 +699,8 @@ internal static partial class TimerController
             try { row.PlaceOnColumn(style, columnLeft); }
             catch (Exception error) { DropRow(row, error); }
         }
+        // The percent label cannot outlive the sentry row or the deployed turret.
+        if (!_percentPainted) HidePercentIfShown();
     }
 
     // Native teardown and screen transitions can null children under an old label.
@@ -730,6 +786,29 @@ internal static partial class TimerController
                 row.Tracker?.Reset();
             }
             return false;
+        }
+        if (row.Kind == TimerKind.SentryAmmo)
+        {
+            if (row.Item == null) return false;
+            var sentrySample = GearSampler.Sample(row.Kind, row.Item, row.Clock, now, _player);
+            var model = sentrySample.SentryDeployed
+                ? SentryAmmoPolicy.BuildDeployed(
+                    sentrySample.PackAmmoKnown,
+                    sentrySample.PackAmmo,
+                    sentrySample.PackAmmoCapKnown,
+                    sentrySample.PackAmmoCap,
+                    sentrySample.DeployedAmmoKnown,
+                    sentrySample.DeployedAmmo,
+                    sentrySample.DeployedCap)
+                : SentryAmmoPolicy.BuildCarried(
+                    sentrySample.PackAmmoKnown,
+                    sentrySample.PackAmmo,
+                    sentrySample.PackAmmoCapKnown,
+                    sentrySample.PackAmmoCap);
+            row.Apply(TimerDisplayPolicy.ForSentryAmmo(model), style, now);
+            UpdateSentryPercent(row, model, style);
+            ReportRowDiagnostics(row, now);
+            return true;
         }
         if (row.Kind == TimerKind.GlueGunCharge)
         {
@@ -1045,6 +1124,7 @@ internal static partial class TimerController
 
     private static void HideRows()
     {
+        HidePercentIfShown();
         for (var i = 0; i < Rows.Count; i++)
             try { Rows[i].Hide(); } catch (Exception error) { if (_log != null && _log.HasWarnBudget) _log.Warn($"[hud] hide failed: {error.GetType().Name}"); }
     }
@@ -1075,6 +1155,7 @@ internal static partial class TimerController
     private static void ResetRows(string reason)
     {
         _slotsDirty = true; // force a native probe before the next update re-enters the row
+        HidePercentIfShown();
         // With nothing to invalidate, only the dirty flag changes.
         if (Rows.Count == 0 && Items.Count == 0) return;
         var rows = Rows.Count;
@@ -1087,12 +1168,13 @@ internal static partial class TimerController
     }
 
     // Plugin/Il2Cpp shutdown only. Row UnityObjects can already be gone; do not use this as normal reset.
-    private static void DestroyRows()
+    internal static void DestroyRows()
     {
         // Unlike ResetRows, this destroys the labels and empties the row list, so rows have to be
         // created anew.
         for (var i = 0; i < Rows.Count; i++)
             try { Rows[i].DestroyLabel(); } catch (Exception error) { if (_log != null && _log.HasWarnBudget) _log.Warn($"[hud] destroy failed: {error.GetType().Name}"); }
+        DestroyPercentLabel();
         Rows.Clear();
         Items.Clear();
         _slotsDirty = true;

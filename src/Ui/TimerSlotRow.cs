@@ -87,7 +87,7 @@ internal sealed partial class TimerSlotRow
     /// candidate once the dwell latch agrees, and keeps our existing label
     /// instead of recloning.
     /// </summary>
-    public bool EnsureLabel(TextMeshPro candidate, TimerStyle style, float now)
+    public bool EnsureLabel(TextMeshPro candidate, TimerStyle style, float now, ref RowAdmission admission)
     {
         // All three probes are read before any branching, so the latch decision below sees the
         // state from the start of this call.
@@ -100,11 +100,12 @@ internal sealed partial class TimerSlotRow
         // needed.
         if (Label == null)
         {
-            if (!candidateUsable)
+            if (!candidateUsable || !admission.CanBuild)
             {
                 return false;
             }
 
+            admission.Consume();
             return CreateLabel(candidate, style);
         }
 
@@ -152,6 +153,29 @@ internal sealed partial class TimerSlotRow
             DestroyLabel();
             return false;
         }
+    }
+
+    /// <summary>
+    /// Moves our existing clone under the candidate's parent and takes the candidate as the new
+    /// anchor: font, rect style and placement follow it, and the surface is compared again.
+    /// </summary>
+    private bool RebindAnchor(TextMeshPro candidate, TimerStyle style)
+    {
+        RectTransform candidateRect = candidate.transform.TryCast<RectTransform>();
+        if (Label == null || candidateRect == null)
+        {
+            return false;
+        }
+
+        Label.transform.SetParent(candidate.transform.parent, false);
+        _anchorRect = candidateRect;
+        Anchor = candidate;
+        CopyFontFrom(candidate, style);
+        ApplyRectStyle(candidate, candidateRect, style);
+        _surfaceDirty = true;
+        _dirtyColor = true;
+        SyncTransform(style);
+        return true;
     }
 
     private static bool IsActiveAnchor(TextMeshPro value)
@@ -1869,7 +1893,7 @@ internal sealed partial class TimerSlotRow
         }
     }
 
-    public void Apply(TimerRowView view, TimerStyle style, float now)
+    public void Apply(TimerRowView view, TimerStyle style, float now, float? reserveRatio = null)
     {
         if (Label == null || Anchor == null)
         {
@@ -1901,10 +1925,14 @@ internal sealed partial class TimerSlotRow
             }
 
             // _dirtyColor forces a colour write after creation or Hide, even when the tone is
-            // unchanged, because the anchor colour may have moved.
-            if (_dirtyColor || _tone != view.Tone)
+            // unchanged, because the anchor colour may have moved. A blinking reload tone is
+            // written every frame.
+            float reloadAlpha = TimerColor.ReloadAlpha(reserveRatio, now);
+            if (_dirtyColor || _tone != view.Tone || _reserveRatio != reserveRatio || _reloadAlpha != reloadAlpha)
             {
-                Label.color = style.Tone(view.Tone, Anchor.color);
+                Label.color = style.Tone(view.Tone, Anchor.color, reserveRatio, reloadAlpha);
+                _reserveRatio = reserveRatio;
+                _reloadAlpha = reloadAlpha;
                 _tone = view.Tone;
                 _dirtyColor = false;
             }
@@ -2197,6 +2225,8 @@ internal sealed partial class TimerSlotRow
 
     private string _text;
     private TimerRowTone _tone;
+    private float? _reserveRatio;
+    private float _reloadAlpha = 1.0f;
     private bool _visibleSampleArmed;
     private int _invalidMeshReports;
     private string _pendingInvalidNote;
@@ -2222,4 +2252,13 @@ internal sealed partial class TimerSlotRow
     private float _labelGlyphHeight;
 
     public int MeshLogged { get; set; } = LogNever;
+    /// <summary>
+    /// The last reload band logged for this row and how many band changes were logged.
+    /// </summary>
+    public int ReloadLogKey { get; set; } = int.MinValue;
+    public int ReloadLogCount { get; set; }
+    /// <summary>
+    /// True while the current scanner run has been logged.
+    /// </summary>
+    public bool ScannerLogActive { get; set; }
 }

@@ -76,7 +76,7 @@ internal readonly struct TimerStyle
             TimerRowTone.Completion => Ready(),
             TimerRowTone.ReloadAvailable or TimerRowTone.ReloadEmpty =>
                 TimerColorTone(TimerColor.Reload(
-                    empty: tone == TimerRowTone.ReloadEmpty,
+                    emptyMagazine: tone == TimerRowTone.ReloadEmpty,
                     reserveRatio: reserveRatio), reloadAlpha),
             TimerRowTone.Warning => DangerColor,
             _ => Neutral(native)

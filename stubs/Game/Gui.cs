@@ -1,0 +1,71 @@
+// Stand-in for the game's global-namespace HUD types (not the real assembly): GuiManager, the player
+// GUI layer, the inventory HUD (PUI_Inventory) and its slot rows (PUI_InventoryItem). Plain holders
+// the host fills in; the hooked methods only store what the host needs (the registered agent, call
+// counts). No layout or text is produced here.
+using System.Runtime.CompilerServices;
+using Player;
+using SNetwork;
+using TMPro;
+using UnityEngine;
+
+public class GuiManager
+{
+    public static PlayerGuiLayer PlayerLayer { get; set; }
+
+    // Host-facing: the last agent passed to RegisterLocalPlayerAgent.
+    public static PlayerAgent LocalPlayerAgent { get; private set; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void RegisterLocalPlayerAgent(PlayerAgent player)
+    {
+        LocalPlayerAgent = player;
+    }
+}
+
+public class PlayerGuiLayer
+{
+    public PUI_Inventory Inventory { get; set; }
+}
+
+public enum ePUI_InventortyItemState
+{
+    Empty = 0,
+    Selected = 1,
+    Deselected = 2,
+    Slim = 3,
+    Hidden = 4,
+}
+
+public class PUI_Inventory : MonoBehaviour
+{
+    public Il2CppSystem.Collections.Generic.Dictionary<InventorySlot, PUI_InventoryItem> m_inventorySlots = new();
+    public SNet_Player m_owner;
+
+    // Host-facing: number of Setup / ResetAllSlots calls.
+    public int SetupCount;
+    public int ResetCount;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup()
+    {
+        SetupCount++;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetAllSlots()
+    {
+        ResetCount++;
+    }
+}
+
+public class PUI_InventoryItem : MonoBehaviour
+{
+    public ePUI_InventortyItemState CurrentState { get; set; }
+
+    public TextMeshPro m_selected_archetypeName;
+    public TextMeshPro m_slim_archetypeName;
+    public TextMeshPro m_selected_ammoTotal;
+    public TextMeshPro m_slim_ammoTotal;
+    public TextMeshPro m_selected_ammoPack;
+    public TextMeshPro m_selected_ammoCap;
+}
