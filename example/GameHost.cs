@@ -25,7 +25,13 @@ public sealed class GameHost
     private static readonly TMP_FontAsset Font = new() { name = "HUD Font" };
     private readonly GameObject _canvas = NewRect("HUD Canvas", null, Vector2.zero, new Vector2(1920f, 1080f));
 
-    public Plugin Plugin { get; private set; }
+    public GameHost()
+    {
+        // The game's global sound entry point exists for the whole session.
+        if (CellSound.Current == null) CellSound.Current = new GameObject("CellSound").AddComponent<CellSound>();
+    }
+
+    public Plugin Plugin { get; set; }
     public PlayerAgent Player { get; private set; }
     public PlayerBackpack Backpack { get; private set; }
     public PUI_Inventory Hud { get; private set; }
@@ -68,6 +74,18 @@ public sealed class GameHost
         return item;
     }
 
+    /// <summary>A 30-round weapon in the standard slot with a 2 s reload and 120 of 150 in reserve.</summary>
+    public BulletWeapon EquipWeapon(int clip)
+    {
+        var weapon = Equip<BulletWeapon>(InventorySlot.GearStandard);
+        weapon.MaxClip = weapon.ClipSize = 30;
+        weapon.CurrentClip = clip;
+        weapon.ClipFull = clip == 30;
+        weapon.ReloadTime = 2f;
+        SetPool(InventorySlot.GearStandard, 120, 150);
+        return weapon;
+    }
+
     public void SetPool(InventorySlot slot, int bullets, int cap)
     {
         Backpack.AmmoStorage.SlotAmmo[slot] = new InventorySlotAmmo { Slot = slot, BulletsInPack = bullets, BulletsMaxCap = cap };
@@ -106,6 +124,13 @@ public sealed class GameHost
     }
 
     public PUI_InventoryItem Row(InventorySlot slot) => Hud.m_inventorySlots[slot];
+
+    /// <summary>Removes this world's HUD and player from the scene.</summary>
+    public void Teardown()
+    {
+        UnityEngine.Object.Destroy(_canvas);
+        if (Player != null) UnityEngine.Object.Destroy(Player.gameObject);
+    }
 
     /// <summary>Places the player's sentry in the level with its ammo and cap.</summary>
     public SentryGunInstance PlaceSentry(float ammo, float cap, float costOfBullet = 1f)

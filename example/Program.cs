@@ -25,11 +25,7 @@ public static class Program
         Console.WriteLine("[host] config file: " + host.Plugin.Config.ConfigFilePath);
 
         var player = host.RegisterPlayer();
-        var weapon = host.Equip<BulletWeapon>(InventorySlot.GearStandard);
-        weapon.MaxClip = weapon.ClipSize = weapon.CurrentClip = 30;
-        weapon.ClipFull = true;
-        weapon.ReloadTime = 2f;
-        host.SetPool(InventorySlot.GearStandard, 120, 150);
+        var weapon = host.EquipWeapon(30);
         var melee = host.Equip<MeleeWeaponFirstPerson>(InventorySlot.GearMelee);
         var scanner = host.Equip<EnemyScanner>(InventorySlot.GearClass);
         AgentModifierManager.Multipliers[(player, AgentModifier.ScannerCooldown)] = 0.75f;

@@ -1924,15 +1924,14 @@ internal sealed partial class TimerSlotRow
                 ForceMeshUpdate();
             }
 
-            // _dirtyColor forces a colour write after creation or Hide, even when the tone is
-            // unchanged, because the anchor colour may have moved. A blinking reload tone is
-            // written every frame.
-            float reloadAlpha = TimerColor.ReloadAlpha(reserveRatio, now);
-            if (_dirtyColor || _tone != view.Tone || _reserveRatio != reserveRatio || _reloadAlpha != reloadAlpha)
+            // _dirtyColor forces a colour write after creation or Hide. Otherwise the colour is
+            // written whenever it changes: a new tone, a moved anchor colour, a changed ready
+            // colour, the reserve tint or the reload blink.
+            Color color = style.Tone(view.Tone, Anchor.color, reserveRatio, TimerColor.ReloadAlpha(reserveRatio, now));
+            if (_dirtyColor || _tone != view.Tone || _color != color)
             {
-                Label.color = style.Tone(view.Tone, Anchor.color, reserveRatio, reloadAlpha);
-                _reserveRatio = reserveRatio;
-                _reloadAlpha = reloadAlpha;
+                Label.color = color;
+                _color = color;
                 _tone = view.Tone;
                 _dirtyColor = false;
             }
@@ -2225,8 +2224,7 @@ internal sealed partial class TimerSlotRow
 
     private string _text;
     private TimerRowTone _tone;
-    private float? _reserveRatio;
-    private float _reloadAlpha = 1.0f;
+    private Color _color;
     private bool _visibleSampleArmed;
     private int _invalidMeshReports;
     private string _pendingInvalidNote;

@@ -19,9 +19,6 @@ namespace Gear
     {
     }
 
-    public class MWS_Idle : MWS_Base
-    {
-    }
 
     public class MWS_ChargeUp : MWS_Base
     {

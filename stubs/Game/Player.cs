@@ -73,15 +73,11 @@ namespace Player
 
     public class PlayerAmmoStorage
     {
-        // Host-facing: what GetInventorySlotAmmo / GetClipAmmoFromSlot return per slot.
+        // Host-facing: what GetInventorySlotAmmo returns per slot.
         public readonly Dictionary<InventorySlot, InventorySlotAmmo> SlotAmmo = new();
-        public readonly Dictionary<InventorySlot, int> ClipAmmo = new();
 
         public InventorySlotAmmo GetInventorySlotAmmo(InventorySlot slot)
             => SlotAmmo.TryGetValue(slot, out InventorySlotAmmo ammo) ? ammo : null;
-
-        public int GetClipAmmoFromSlot(InventorySlot slot)
-            => ClipAmmo.TryGetValue(slot, out int clip) ? clip : 0;
     }
 
     public class PlayerBackpack
