@@ -32,16 +32,14 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
@@ -102,8 +100,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -141,7 +137,7 @@ namespace BepInEx.Configuration
         protected T ClampValue<T>(T value)
             => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender);
 
         public void WriteDescription(TextWriter writer)
         {
@@ -166,8 +162,6 @@ namespace BepInEx.Configuration
             _value = ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -176,7 +170,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }
@@ -198,8 +191,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
         private bool _suppressSave, _suppressEvents;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -210,15 +201,8 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public int Count { get { lock (_ioLock) return _entries.Count; } }
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -246,7 +230,7 @@ namespace BepInEx.Configuration
                     try { entry.SetSerializedValue(stored); }
                     finally { _suppressSave = _suppressEvents = false; }
                 }
-                if (SaveOnConfigSet) Save();
+                Save();
             }
             return entry;
         }
@@ -287,7 +271,6 @@ namespace BepInEx.Configuration
                 }
                 finally { _suppressSave = false; }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -321,12 +304,12 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        internal void OnSettingChanged(object sender)
         {
-            if (SaveOnConfigSet && !_suppressSave) Save();
+            if (!_suppressSave) Save();
             var handlers = SettingChanged;
             if (handlers == null || _suppressEvents) return;
-            var args = new SettingChangedEventArgs(changed);
+            var args = new SettingChangedEventArgs();
             foreach (EventHandler<SettingChangedEventArgs> handler in handlers.GetInvocationList())
             {
                 try { handler(sender, args); }

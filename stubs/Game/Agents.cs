@@ -12,7 +12,6 @@ namespace Agents
 
     public enum AgentModifier
     {
-        None = 0,
         ScannerCooldown = 1,
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the game's CellMenu map page (not the real assembly): the host sets Current and the
-// per-player inventory rows it shows. OnDisable (hooked) only counts its calls.
+// per-player inventory rows it shows. OnDisable (hooked) does nothing.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -12,13 +12,9 @@ namespace CellMenu
 
         public Il2CppReferenceArray<PUI_Inventory> m_inventory;
 
-        // Host-facing: number of OnDisable calls.
-        public int DisableCount;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDisable()
         {
-            DisableCount++;
         }
     }
 }

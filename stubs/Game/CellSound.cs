@@ -1,6 +1,6 @@
 // Stand-in for the game's sound entry points (not the real assembly): nothing plays. CellSound.Post
 // and CellSoundPlayer.Post record the event ids they were asked to post so the host can print and
-// assert them. OnLevelCleanup (hooked) only counts its calls.
+// assert them. OnLevelCleanup (hooked) does nothing.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,8 +11,6 @@ public class CellSound : MonoBehaviour
 
     // Recording: every id passed to CellSound.Post, in order.
     public static readonly List<uint> Posted = new();
-    // Host-facing: number of OnLevelCleanup calls.
-    public static int CleanupCount;
 
     public static void Post(uint eventId)
     {
@@ -22,7 +20,6 @@ public class CellSound : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnLevelCleanup()
     {
-        CleanupCount++;
     }
 }
 

@@ -1,7 +1,6 @@
 // Stand-in for the game's global-namespace HUD types (not the real assembly): GuiManager, the player
 // GUI layer, the inventory HUD (PUI_Inventory) and its slot rows (PUI_InventoryItem). Plain holders
-// the host fills in; the hooked methods only store what the host needs (the registered agent, call
-// counts). No layout or text is produced here.
+// the host fills in; the hooked methods do nothing. No layout or text is produced here.
 using System.Runtime.CompilerServices;
 using Player;
 using SNetwork;
@@ -12,13 +11,9 @@ public class GuiManager
 {
     public static PlayerGuiLayer PlayerLayer { get; set; }
 
-    // Host-facing: the last agent passed to RegisterLocalPlayerAgent.
-    public static PlayerAgent LocalPlayerAgent { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RegisterLocalPlayerAgent(PlayerAgent player)
     {
-        LocalPlayerAgent = player;
     }
 }
 
@@ -33,7 +28,6 @@ public enum ePUI_InventortyItemState
     Selected = 1,
     Deselected = 2,
     Slim = 3,
-    Hidden = 4,
 }
 
 public class PUI_Inventory : MonoBehaviour
@@ -41,20 +35,14 @@ public class PUI_Inventory : MonoBehaviour
     public Il2CppSystem.Collections.Generic.Dictionary<InventorySlot, PUI_InventoryItem> m_inventorySlots = new();
     public SNet_Player m_owner;
 
-    // Host-facing: number of Setup / ResetAllSlots calls.
-    public int SetupCount;
-    public int ResetCount;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup()
     {
-        SetupCount++;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetAllSlots()
     {
-        ResetCount++;
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the game's LevelGeneration door sync (not the real assembly): the host sets the
 // door's sync state and calls the two hooked methods. OnStateChange stores the new state as the
-// current one; AttemptDoorInteraction only records the last interaction. No door logic runs.
+// current one; AttemptDoorInteraction does nothing. No door logic runs.
 using System.Runtime.CompilerServices;
 using Agents;
 using UnityEngine;
@@ -9,15 +9,12 @@ namespace LevelGeneration
 {
     public enum eDoorInteractionType
     {
-        None = 0,
         Interact = 1,
     }
 
     public enum eDoorStatus
     {
         None = 0,
-        Closed = 1,
-        Open = 2,
         Open_LockedWithAlarm = 3,
         Open_PuzzleActivated = 4,
     }
@@ -31,9 +28,6 @@ namespace LevelGeneration
     {
         // Host-facing: what GetCurrentSyncState returns.
         public pDoorState CurrentSyncState;
-        // Host-facing record of the last AttemptDoorInteraction call.
-        public eDoorInteractionType LastInteraction;
-        public Agent LastInteractionAgent;
 
         public pDoorState GetCurrentSyncState() => CurrentSyncState;
 
@@ -41,8 +35,6 @@ namespace LevelGeneration
         public void AttemptDoorInteraction(eDoorInteractionType interaction, float timer, float delay,
             Vector3 position, Agent sourceAgent)
         {
-            LastInteraction = interaction;
-            LastInteractionAgent = sourceAgent;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -13,30 +13,21 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { _items = items ?? throw new ArgumentNullException(nameof(items)); }
 
         public int Length => _items.Length;
-        public int Count => _items.Length;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
-        public T[] ToArray() => (T[])_items.Clone();
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
-        public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
     }
 }

@@ -23,8 +23,5 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public static IntPtr NewPointer() => new IntPtr(Interlocked.Add(ref _nextPointer, 0x10));
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-        public T Cast<T>() where T : Il2CppObjectBase
-            => this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().Name} to type {typeof(T).Name}");
     }
 }

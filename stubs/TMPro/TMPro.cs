@@ -13,46 +13,30 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260,
-        Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
+        TopLeft = 257,
+        Left = 513,
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0 }
 
     public class TMP_Asset : ScriptableObject
     {
-        public Material material { get; set; }
+        public Material material { get; }
     }
 
     public class TMP_FontAsset : TMP_Asset { }
 
-    public struct TMP_CharacterInfo
-    {
-        public char character;
-        public int index;
-        public int lineNumber;
-        public bool isVisible;
-        public float pointSize;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight;
-        public Vector3 origin;
-        public float xAdvance;
-        public float ascender, descender, baseLine;
-    }
-
     public class TMP_TextInfo
     {
         public int characterCount;
-        public int lineCount;
-        public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
     }
 
     public class TMP_Text : MaskableGraphic
     {
-        internal const float CharWidth = 0.5f, CharHeight = 0.7f, Ascender = 0.8f, Descender = -0.2f;
+        internal const float CharWidth = 0.5f, CharHeight = 0.7f, Ascender = 0.8f;
 
         private string _text = "";
         private TMP_FontAsset _font;
@@ -60,7 +44,6 @@ namespace TMPro
         private Mesh _mesh;
         private Bounds _textBounds;
 
-        public TMP_Text() { }
         public TMP_Text(IntPtr pointer) : base(pointer) { }
 
         public string text
@@ -81,7 +64,7 @@ namespace TMPro
             }
         }
 
-        public virtual Material fontSharedMaterial
+        public Material fontSharedMaterial
         {
             get => _sharedMaterial;
             set { _sharedMaterial = value; havePropertiesChanged = true; }
@@ -105,21 +88,8 @@ namespace TMPro
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         public Mesh mesh => _mesh ??= new Mesh { name = "TextMeshPro Mesh" };
         public Bounds textBounds => _textBounds;
-        public Bounds bounds => mesh.bounds;
-
-        public float preferredWidth
-        {
-            get
-            {
-                float widest = 0f;
-                foreach (var line in _text.Split('\n')) widest = Math.Max(widest, line.Length * CharWidth * fontSize);
-                return widest;
-            }
-        }
 
         public override void SetAllDirty() => havePropertiesChanged = true;
-
-        public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
@@ -151,7 +121,6 @@ namespace TMPro
             float blockHeight = lines.Length * fs;
             float top = v == 512 ? area.center.y + blockHeight / 2f : v == 1024 ? area.yMin + blockHeight : area.yMax;
 
-            var infos = new List<TMP_CharacterInfo>();
             var vertices = new List<Vector3>();
             float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
             int index = 0;
@@ -165,29 +134,20 @@ namespace TMPro
                 {
                     bool visible = !char.IsWhiteSpace(ch) && index < maxVisibleCharacters;
                     float advance = ch == '\n' ? 0f : CharWidth * fs;
-                    var info = new TMP_CharacterInfo
-                    {
-                        character = ch, index = index, lineNumber = line, isVisible = visible, pointSize = fs,
-                        origin = new Vector3(x, baseLine, 0f), xAdvance = x + advance, baseLine = baseLine,
-                        ascender = baseLine + Ascender * fs, descender = baseLine + Descender * fs,
-                        bottomLeft = new Vector3(x, baseLine, 0f), topLeft = new Vector3(x, baseLine + CharHeight * fs, 0f),
-                        topRight = new Vector3(x + advance, baseLine + CharHeight * fs, 0f), bottomRight = new Vector3(x + advance, baseLine, 0f),
-                    };
-                    infos.Add(info);
                     if (visible)
                     {
-                        vertices.Add(info.bottomLeft); vertices.Add(info.topLeft); vertices.Add(info.topRight); vertices.Add(info.bottomRight);
-                        minX = Math.Min(minX, info.bottomLeft.x); minY = Math.Min(minY, info.bottomLeft.y);
-                        maxX = Math.Max(maxX, info.topRight.x); maxY = Math.Max(maxY, info.topRight.y);
+                        float right = x + advance, capTop = baseLine + CharHeight * fs;
+                        vertices.Add(new Vector3(x, baseLine, 0f)); vertices.Add(new Vector3(x, capTop, 0f));
+                        vertices.Add(new Vector3(right, capTop, 0f)); vertices.Add(new Vector3(right, baseLine, 0f));
+                        minX = Math.Min(minX, x); minY = Math.Min(minY, baseLine);
+                        maxX = Math.Max(maxX, right); maxY = Math.Max(maxY, capTop);
                     }
                     x += advance;
                     index++;
                 }
             }
 
-            textInfo.characterCount = infos.Count;
-            textInfo.lineCount = lines.Length;
-            textInfo.characterInfo = infos.ToArray();
+            textInfo.characterCount = index;
             mesh.vertices = vertices.ToArray();
             _textBounds = vertices.Count == 0
                 ? default
@@ -195,35 +155,13 @@ namespace TMPro
         }
     }
 
-    // The 3D (non-canvas) text component: draws through its MeshRenderer with the font material.
+    // The 3D (non-canvas) text component: comes with a MeshRenderer.
     public class TextMeshPro : TMP_Text
     {
-        public TextMeshPro() { }
         public TextMeshPro(IntPtr pointer) : base(pointer) { }
 
-        internal override Type[] RequiredComponents => new[] { typeof(MeshRenderer), typeof(MeshFilter) };
+        internal override Type[] RequiredComponents => new[] { typeof(MeshRenderer) };
 
         public Renderer renderer => GetComponent<Renderer>();
-
-        public override Material fontSharedMaterial
-        {
-            get => base.fontSharedMaterial;
-            set
-            {
-                base.fontSharedMaterial = value;
-                var r = renderer;
-                if (r != null) r.sharedMaterial = value;
-            }
-        }
-
-        public new Mesh mesh
-        {
-            get
-            {
-                var filter = GetComponent<MeshFilter>();
-                if (filter != null && filter.sharedMesh == null) filter.sharedMesh = base.mesh;
-                return base.mesh;
-            }
-        }
     }
 }

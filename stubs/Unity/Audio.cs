@@ -1,8 +1,9 @@
-// Stand-in for UnityEngine.AudioModule (not the real assembly): AudioClip holding its samples and
-// AudioSource as a component that records what it is asked to play.
-// HOST-FACING: AudioSource.OneShots lists every PlayOneShot call (clip, volume, Time.unscaledTime);
-// AudioClip.GetData reads samples back. isPlaying is true while a recorded one-shot's clip is
-// alive and its length has not yet elapsed on Time.unscaledTime.
+// Stand-in for UnityEngine.AudioModule (not the real assembly): AudioClip knowing its sample count
+// and rate (SetData only checks its arguments; the samples are not kept) and AudioSource as a
+// component that records what it is asked to play.
+// HOST-FACING: AudioSource.OneShots lists every PlayOneShot call (clip, volume, Time.unscaledTime).
+// isPlaying is true while a recorded one-shot's clip is alive and its length has not yet elapsed
+// on Time.unscaledTime.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -11,10 +12,7 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        private float[] _data;
-
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency == 0 ? 0f : samples / (float)frequency;
 
@@ -27,28 +25,12 @@ namespace UnityEngine
             {
                 name = name ?? "",
                 samples = lengthSamples,
-                channels = channels,
                 frequency = frequency,
-                _data = new float[(long)lengthSamples * channels],
             };
         }
 
-        // Like Unity, data longer than the room after offsetSamples wraps round to the start.
         public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (IsDestroyed || data is null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int at = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) _data[(at + i) % _data.Length] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (IsDestroyed || data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int at = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = _data[(at + i) % _data.Length];
-            return true;
-        }
+            => !IsDestroyed && data is not null && offsetSamples >= 0 && offsetSamples < samples;
     }
 
     public class AudioSource : Behaviour
@@ -78,8 +60,6 @@ namespace UnityEngine
                 return false;
             }
         }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.CoreModule (not the real assembly): UnityEngine.Object with Unity's
 // "fake null" (a destroyed object compares equal to null), Destroy, DontDestroyOnLoad and
-// FindObjectsOfType. Destroy takes effect at once (the real one waits for the end of the frame).
+// FindObjectsOfType. Destroy takes effect at once (the real one waits for the end of the frame);
+// DontDestroyOnLoad does nothing (there are no scene loads).
 using System;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -12,13 +13,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -30,10 +24,8 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        // Host-facing: true once Destroy has run on this object.
+        // True once Destroy has run on this object.
         public bool IsDestroyed { get; private set; }
-        // Host-facing: true once DontDestroyOnLoad was called on this object.
-        public bool IsDontDestroyOnLoad { get; internal set; }
 
         public static void Destroy(Object obj)
         {
@@ -41,12 +33,8 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-
         public static void DontDestroyOnLoad(Object target)
         {
-            if (target is null || target.IsDestroyed) return;
-            target.IsDontDestroyOnLoad = true;
-            if (target is Component c && c.gameObject is GameObject owner) owner.IsDontDestroyOnLoad = true;
         }
 
         // Plain: finds components on GameObjects that are active in the hierarchy.
@@ -82,8 +70,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-
-        public static implicit operator bool(Object exists) => !IsNull(exists);
 
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsDestroyed;
         public override int GetHashCode() => Pointer.GetHashCode();

@@ -5,13 +5,13 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public class Canvas : Behaviour
     {
         internal override bool RequiresRectTransform => true;
-        public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; }
+        public Camera worldCamera { get; }
     }
 
     public static class RectTransformUtility
@@ -26,15 +26,13 @@ namespace UnityEngine
 
     public class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
+        public float alpha { get; } = 1f;
     }
 
     public class CanvasRenderer : Component
     {
-        private float _alpha = 1f;
-        public bool cull { get; set; }
-        public float GetAlpha() => _alpha;
-        public void SetAlpha(float alpha) => _alpha = alpha;
+        public bool cull { get; }
+        public float GetAlpha() => 1f;
     }
 }
 
@@ -42,7 +40,6 @@ namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour
     {
-        public UIBehaviour() { }
         public UIBehaviour(System.IntPtr pointer) : base(pointer) { }
     }
 }
@@ -51,14 +48,12 @@ namespace UnityEngine.UI
 {
     public class Graphic : UIBehaviour
     {
-        public Graphic() { }
         public Graphic(System.IntPtr pointer) : base(pointer) { }
 
         internal override bool RequiresRectTransform => true;
 
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
@@ -69,7 +64,6 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic
     {
-        public MaskableGraphic() { }
         public MaskableGraphic(System.IntPtr pointer) : base(pointer) { }
     }
 }

@@ -78,7 +78,7 @@ public class TimerColorRulesTests
 
     [Theory]
     [InlineData("#FF8000", 1f, 0.502f, 0f)]
-    [InlineData(" 255,128,0 ", 1f, 0.502f, 0f)]
+    [InlineData(" 0,128,255 ", 0f, 0.502f, 1f)]
     [InlineData("1,0.5,-2", 1f, 0.5f, 0f)]
     public void TryParse_HexAndBothChannelScales(string text, float r, float g, float b)
     {
@@ -152,8 +152,8 @@ public class SentryAmmoRulesTests
     {
         Assert.True(SentryAmmoPolicy.TryInstanceRounds(true, 29.9f, 120f, 1.5f, out int partial, out _));
         Assert.Equal(19, partial);
-        Assert.True(SentryAmmoPolicy.TryInstanceRounds(true, 0.3f, 1f, 0.1f, out int exact, out _));
-        Assert.Equal(3, exact);
+        Assert.True(SentryAmmoPolicy.TryInstanceRounds(true, 0.7f, 1f, 0.1f, out int exact, out _));
+        Assert.Equal(7, exact);
     }
 
     [Theory]
