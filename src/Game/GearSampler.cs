@@ -9,6 +9,7 @@
  */
 using Agents;
 using Gear;
+using GameData;
 using SelroTra.EquipmentTimers.Timers;
 using Player;
 using SNetwork;
@@ -368,7 +369,10 @@ internal static class GearSampler
                 backpack != null && backpack.IsDeployed(InventorySlot.GearClass))
             {
                 SentryGunInstance? sentry = FindDeployedSentryFor(backpack);
-                if (sentry != null)
+                // As on the map page, the instance counts as placed only with its own deployed
+                // flag on and an item block of the class slot.
+                ItemDataBlock? block = sentry == null ? null : sentry.ItemDataBlock;
+                if (sentry != null && sentry.m_isDeployed && block != null && block.inventorySlot == InventorySlot.GearClass)
                 {
                     sample.SentryDeployed = true;
                     sample.DeployedCap = sentry.AmmoMaxCap;

@@ -2084,7 +2084,7 @@ internal sealed partial class TimerSlotRow
     }
 
     /// <summary>
-    /// Keeps a dead item for a short grace period before it counts as lost.
+    /// Keeps a lost item, dead or still alive, for a short grace period before it counts as lost.
     /// </summary>
     public bool HoldThroughItemLoss(float now)
     {
@@ -2093,14 +2093,8 @@ internal sealed partial class TimerSlotRow
             return false;
         }
 
-        // A live item clears the loss timer. A dead one is kept only until ItemGraceSeconds (0.25)
-        // have passed since the loss was first seen.
-        if (IsAlive(Item))
-        {
-            SlotGrace.Clear(ref _itemLostSince);
-            return true;
-        }
-
+        // The item is kept only until ItemGraceSeconds (0.25) have passed since the loss was first
+        // seen; a slot that resolves again clears the loss timer through NoteItemPresent.
         float lost = SlotGrace.Elapsed(now, ref _itemLostSince);
         return SlotGrace.KeepPrevious(true, lost, ItemGraceSeconds);
     }

@@ -169,10 +169,26 @@ public class HudTests
         Assert.All(Enumerable.Range(0, fresh.transform.childCount),
             i => Assert.NotEqual(GameHost.LabelName, fresh.transform.GetChild(i).name));
 
-        // A level cleanup with the local player gone forgets the player and draws nothing.
+        // Back in the HUD, then the slot empties while the weapon object still lives: the label goes.
         host.Hud.m_inventorySlots[InventorySlot.GearStandard] = fresh;
         host.Hud.Setup();
         GameHost.Frames(0.1f);
+        Assert.Equal("READY", host.Text(InventorySlot.GearStandard));
+        host.Backpack.Items.Remove(InventorySlot.GearStandard);
+        GameHost.Frames(0.4f);
+        Assert.Null(host.Text(InventorySlot.GearStandard));
+
+        // A new local player without a melee weapon: the old player's live, charging one is not drawn.
+        var melee = host.Equip<MeleeWeaponFirstPerson>(InventorySlot.GearMelee);
+        melee.CurrentState = new MWS_ChargeUp { m_maxDamageTime = 1.5f, m_elapsed = 0.4f };
+        GameHost.Frames(Frame);
+        Assert.Equal("1.1s", host.Text(InventorySlot.GearMelee));
+        player = host.RegisterPlayer();
+        host.EquipWeapon(30);
+        GameHost.Frames(0.4f);
+        Assert.Null(host.Text(InventorySlot.GearMelee));
+
+        // A level cleanup with the local player gone forgets the player and draws nothing.
         Assert.Equal("READY", host.Text(InventorySlot.GearStandard));
         Object.Destroy(player.gameObject);
         CellSound.OnLevelCleanup();

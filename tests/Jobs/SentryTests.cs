@@ -25,7 +25,15 @@ public class SentryTests
         Assert.Equal("120/200", host.Text(InventorySlot.GearClass));
         Assert.Null(GameHost.Drawn(row, GameHost.PercentName));
 
-        host.PlaceSentry(75f, 100f);
+        var sentry = host.PlaceSentry(75f, 100f);
+        GameHost.Frames(0.2f);
+        Assert.Equal("75%", GameHost.Drawn(row, GameHost.PercentName)?.text);
+
+        // A found sentry with its own deployed flag off is not placed.
+        sentry.m_isDeployed = false;
+        GameHost.Frames(0.2f);
+        Assert.Null(GameHost.Drawn(row, GameHost.PercentName));
+        sentry.m_isDeployed = true;
         GameHost.Frames(0.2f);
         Assert.Equal("75%", GameHost.Drawn(row, GameHost.PercentName)?.text);
 
