@@ -303,9 +303,10 @@ namespace SelroTra.EquipmentTimers.Audio
             if (!WavDecoder.TryDecode(bytes, out var wav, out reason))
                 return false;
 
+            AudioClip created = null;
             try
             {
-                var created = AudioClip.Create(info.Name, wav.Frames, wav.Channels, wav.SampleRate, false);
+                created = AudioClip.Create(info.Name, wav.Frames, wav.Channels, wav.SampleRate, false);
                 if (created == null)
                 {
                     reason = "Unity refused to create the audio clip";
@@ -314,6 +315,7 @@ namespace SelroTra.EquipmentTimers.Audio
                 var data = new Il2CppStructArray<float>(wav.Samples);
                 if (!created.SetData(data, 0))
                 {
+                    Object.Destroy(created);
                     reason = "Unity refused the sample data";
                     return false;
                 }
@@ -334,6 +336,8 @@ namespace SelroTra.EquipmentTimers.Audio
             }
             catch (Exception e)
             {
+                // The clip is not cached yet, so it is destroyed and a failed load leaks none.
+                if (created != null) Object.Destroy(created);
                 reason = e.GetType().Name + ": " + e.Message;
                 return false;
             }

@@ -123,11 +123,11 @@ namespace SelroTra.EquipmentTimers.Audio
 
                 // Chunks are padded to even length; a declared 5 advances 6.
                 int advance = declared + (declared & 1);
-                // A zero-length chunk is refused, which also stops a loop that would never
-                // advance.
-                if (advance <= 0)
+                // A zero-length chunk still advances past its 8-byte header; only a negative
+                // advance is refused.
+                if (advance < 0)
                 {
-                    reason = "a chunk declares no length";
+                    reason = "a chunk declares a negative length";
                     return false;
                 }
                 offset = body + advance;

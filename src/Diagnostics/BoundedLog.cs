@@ -88,8 +88,8 @@ public sealed class BoundedLog
         {
             if (factory != null && _info != null)
             {
-                // Count the skipped line without formatting it.
-                _suppressed++;
+                // Count the skipped line, and send the one-time notice, without formatting it.
+                Info(string.Empty);
             }
 
             return;

@@ -870,7 +870,8 @@ internal static class MapSentryAmmoOverlay
         // Example column text: edges 1.234 and 2.5 give "1.23..2.5"; a NaN on either side gives
         // "unmeasured".
         string column = Finite(percentLeft) && Finite(percentRight)
-            ? percentLeft.ToString("0.##") + ".." + percentRight.ToString("0.##")
+            ? percentLeft.ToString("0.##", CultureInfo.InvariantCulture) + ".."
+                + percentRight.ToString("0.##", CultureInfo.InvariantCulture)
             : "unmeasured";
         TimerController.LogMapSentryDiagnostic(() =>
             "[map-sentry] inventory=" + index + " owner=" + ownerKey

@@ -238,10 +238,11 @@ internal sealed class NativeAmmoFieldWriter
 
             // Runs once per binding. The game's current style is read into _live first, so Release
             // can put it back. If that read fails, _live stays invalid and Release restores no
-            // style.
+            // style. A field already moved by SetAnchor keeps the placement recorded there.
             if (_healthy.Valid && !_styled)
             {
                 TryReadStyle(candidate, out _live);
+                if (_anchored) _live.AnchoredPosition = _anchorLive;
                 _styled = TryWriteStyle(candidate, _healthy);
             }
 

@@ -44,9 +44,10 @@ internal sealed partial class TimerSlotRow
     // A dying Il2Cpp object answers `!= null` but can fault on native access.
     internal static bool IsAlive(UnityEngine.Object value)
     {
-        // Unity's overloaded equality catches destroyed objects. The second check is wrapped in a
-        // try because a half-torn-down Il2Cpp wrapper can throw instead of answering.
-        if (value == null)
+        // A null reference is refused first. Unity's overloaded equality, which catches destroyed
+        // objects, is wrapped in a try because a half-torn-down Il2Cpp wrapper can throw instead of
+        // answering.
+        if (value is null)
         {
             return false;
         }

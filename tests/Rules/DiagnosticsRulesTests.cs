@@ -41,7 +41,7 @@ public class BoundedLogRulesTests
     }
 
     [Fact]
-    public void InfoFactory_NotFormattedWhenExhausted_ButCounted()
+    public void InfoFactory_NotFormattedWhenExhausted_ButCountedWithTheNotice()
     {
         var log = new BoundedLog(_info.Add, null, 4);
         int built = 0;
@@ -52,7 +52,8 @@ public class BoundedLogRulesTests
 
         Assert.Equal(4, built);
         Assert.Equal(2, log.DroppedCount);
-        Assert.Equal(4, _info.Count);
+        Assert.Equal(5, _info.Count);
+        Assert.StartsWith("[log] budget of 4", _info[4]);
     }
 
     [Fact]

@@ -330,3 +330,27 @@ public class MapSentryRulesTests
         Assert.True(memory.TryReport(MapSentryStatus.Drawn, null));
     }
 }
+
+public class NativeAmmoFieldWriterRulesTests
+{
+    [Fact]
+    public void Release_PutsBackTheGamesPlacement_WhenTheStyleIsTakenAfterTheAnchor()
+    {
+        var go = new UnityEngine.GameObject("Ammo");
+        var rect = go.AddComponent<UnityEngine.RectTransform>();
+        rect.SetParent(new UnityEngine.GameObject("Row").AddComponent<UnityEngine.RectTransform>(), false);
+        rect.sizeDelta = new UnityEngine.Vector2(160f, 30f);
+        rect.anchoredPosition = new UnityEngine.Vector2(10f, 0f);
+        var field = go.AddComponent<TMPro.TextMeshPro>();
+        field.text = "30";
+        go.SetActive(false);
+        var writer = new NativeAmmoFieldWriter();
+
+        writer.Write(field, "25%"); // shows the field; no style is held yet
+        writer.SetAnchor(500f);
+        writer.Write(field, "25%"); // the style is taken from the moved field
+        writer.Release();
+
+        Assert.Equal((10f, "30", false), (rect.anchoredPosition.x, field.text, go.activeSelf));
+    }
+}

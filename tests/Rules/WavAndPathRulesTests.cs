@@ -63,9 +63,9 @@ public class WavDecoderRulesTests
     }
 
     [Fact]
-    public void Pcm8_UnsignedAroundMidpoint_AfterPaddedOddChunk()
+    public void Pcm8_UnsignedAroundMidpoint_AfterPaddedOddAndEmptyChunks()
     {
-        var clip = Decode(Riff(Fmt(1, 1, 8000, 8), Chunk("junk", new byte[5]), Chunk("data", new byte[] { 0, 128, 255 })));
+        var clip = Decode(Riff(Fmt(1, 1, 8000, 8), Chunk("junk", new byte[5]), Chunk("LIST", new byte[0]), Chunk("data", new byte[] { 0, 128, 255 })));
 
         Assert.Equal(new[] { -1f, 0f, 127 / 128f }, clip.Samples);
     }
@@ -115,7 +115,6 @@ public class WavDecoderRulesTests
             { notWave, "not a RIFF/WAVE file" },
             { Riff(Fmt(1, 1, 8000, 16), Chunk("data", Pcm16(1, 2, 3), declared: 100)), "chunk at offset 36 runs past the end of the file" },
             { Riff(Fmt(1, 1, 8000, 16), Chunk("junk", new byte[4], declared: -1)), "chunk at offset 36 declares a negative length" },
-            { Riff(Fmt(1, 1, 8000, 16), Chunk("junk", new byte[0]), data), "a chunk declares no length" },
             { Riff(Fmt(1, 1, 8000, 16, size: 14), data), "the fmt chunk is too small" },
             { Riff(Fmt(0xFFFE, 1, 8000, 16), data), "the WAVE_FORMAT_EXTENSIBLE fmt chunk is too small" },
             { Riff(Chunk("data", new byte[32])), "the file declares no channels" },
