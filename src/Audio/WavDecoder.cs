@@ -123,13 +123,8 @@ namespace SelroTra.EquipmentTimers.Audio
 
                 // Chunks are padded to even length; a declared 5 advances 6.
                 int advance = declared + (declared & 1);
-                // A zero-length chunk still advances past its 8-byte header; only a negative
-                // advance is refused.
-                if (advance < 0)
-                {
-                    reason = "a chunk declares a negative length";
-                    return false;
-                }
+                // A zero-length chunk still advances past its 8-byte header; a negative length was
+                // refused above.
                 offset = body + advance;
             }
 
