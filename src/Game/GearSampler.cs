@@ -152,8 +152,7 @@ internal static class GearSampler
         // The clock's return value becomes Active and its out value becomes Remaining, and
         // clock.Estimated is copied as Approximate, so the display can tell an estimate from a
         // native figure.
-        bool active = clock.Tick(now, reloading, totalDuration, clip, out float estimatedRemaining);
-        sample.Active = active;
+        sample.Active = clock.Tick(now, reloading, totalDuration, clip, out float estimatedRemaining);
         sample.Clip = clip;
         sample.ClipFull = item.ClipIsFull();
         sample.Remaining = estimatedRemaining;
@@ -278,8 +277,8 @@ internal static class GearSampler
 
         sample.ScannerBaseDuration = duration;
 
-        // The owner's cooldown modifier is applied to the base duration. The policy falls back
-        // to the base duration when the owner or modifier is unavailable.
+        // The owner's cooldown modifier is applied to the base duration. Without the owner or the
+        // modifier the policy refuses, and the time left stays unknown.
         bool hasOwner = false;
         try
         {
@@ -479,34 +478,34 @@ internal static class GearSampler
         TimerKind kind, ItemEquippable? item, ReloadClock? clock, float now,
         PlayerAgent? playerAgent = null)
     {
-        bool broken;
+        bool sampled;
         TimerSample sample;
         switch (kind)
         {
             case TimerKind.MeleeCharge:
-                broken = SampleMelee(item, now, out sample);
+                sampled = SampleMelee(item, now, out sample);
                 break;
             case TimerKind.Reload:
-                broken = SampleReload(item, clock, now, playerAgent!, out sample);
+                sampled = SampleReload(item, clock, now, playerAgent!, out sample);
                 break;
             case TimerKind.ScannerRecharge:
-                broken = SampleScanner(item, playerAgent, now, out sample);
+                sampled = SampleScanner(item, playerAgent, now, out sample);
                 break;
             case TimerKind.GlueGunCharge:
-                broken = SampleGlueGun(item, now, out sample);
+                sampled = SampleGlueGun(item, now, out sample);
                 break;
             case TimerKind.SentryAmmo:
-                broken = SampleSentry(item, playerAgent, now, out sample);
+                sampled = SampleSentry(item, playerAgent, now, out sample);
                 break;
             default:
                 sample = new TimerSample { Kind = TimerKind.None, Now = now };
-                broken = false;
+                sampled = false;
                 break;
         }
 
         // A false return from the chosen reader marks the sample Cancelled, and a reader that
         // returns true never sets this flag.
-        if (!broken)
+        if (!sampled)
         {
             sample.Cancelled = true;
         }

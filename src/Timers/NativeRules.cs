@@ -83,7 +83,7 @@ public static class NativeRules
     /// above zero.
     /// </summary>
     public static bool IsChargeInput(bool fireButtonDown, bool reCharging, bool firing, float pressure)
-        => !(firing | reCharging) && fireButtonDown && IsFinitePositive(pressure);
+        => !(firing || reCharging) && fireButtonDown && IsFinitePositive(pressure);
 
     /// <summary>
     /// Rescales pressure onto the span above the fire threshold. With progressToFire 0.2 and

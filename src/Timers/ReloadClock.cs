@@ -67,7 +67,7 @@ public sealed class ReloadClock
             _start = now;
             _lastClip = clip;
             // A plausible observed per-round duration replaces the configured window.
-            if (delta > 0.05f && delta < MaxObservedWindow)
+            if (delta > TimerPolicy.MinimumWindowSeconds && delta < MaxObservedWindow)
             {
                 _window = delta;
                 _estimated = true;

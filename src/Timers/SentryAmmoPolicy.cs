@@ -13,7 +13,7 @@ public static class SentryAmmoPolicy
 	/// <summary>
 	/// Smallest cap accepted when converting deployed ammo to a percent; caps at or below it are treated as unknown.
 	/// </summary>
-	public const float RelativeTolerance = 0.0001f;
+	public const float Tolerance = 0.0001f;
 
 	/// <summary>
 	/// Builds the carried sentry row from the inventory clip/cap values: <c>current/cap</c>.
@@ -67,7 +67,7 @@ public static class SentryAmmoPolicy
 
 	/// <summary>
 	/// Converts the placed sentry's ammo and cap into whole rounds by its cost per bullet, e.g. ammo 30 and cap 120
-	/// at cost 1.5 give 20 of 80. Unknown or invalid ammo, a cap not above <see cref="RelativeTolerance"/>, a cost
+	/// at cost 1.5 give 20 of 80. Unknown or invalid ammo, a cap not above <see cref="Tolerance"/>, a cost
 	/// that is not positive and finite, or a count past the int range give false.
 	/// </summary>
 	public static bool TryInstanceRounds(
@@ -85,15 +85,15 @@ public static class SentryAmmoPolicy
 			return false;
 		}
 
-		if (float.IsNaN(cap) || float.IsInfinity(cap) || cap <= RelativeTolerance
+		if (float.IsNaN(cap) || float.IsInfinity(cap) || cap <= Tolerance
 			|| float.IsNaN(costOfBullet) || float.IsInfinity(costOfBullet) || costOfBullet <= 0f)
 		{
 			return false;
 		}
 
 		// A partly paid bullet cannot be fired, so both counts round down.
-		double current = Math.Floor(ammo / (double)costOfBullet + RelativeTolerance);
-		double full = Math.Floor(cap / (double)costOfBullet + RelativeTolerance);
+		double current = Math.Floor(ammo / (double)costOfBullet + Tolerance);
+		double full = Math.Floor(cap / (double)costOfBullet + Tolerance);
 		if (current > int.MaxValue || full > int.MaxValue)
 		{
 			return false;
@@ -135,7 +135,7 @@ public static class SentryAmmoPolicy
 
 	/// <summary>
 	/// Converts deployed ammo to a percent of its cap, rounded half-away-from-zero and clamped to 0..100.
-	/// Non-finite or negative ammo, non-finite caps and caps not above <see cref="RelativeTolerance"/> are hidden.
+	/// Non-finite or negative ammo, non-finite caps and caps not above <see cref="Tolerance"/> are hidden.
 	/// </summary>
 	public static bool TryPercentFromInstance(
 		bool ammoKnown,
@@ -154,7 +154,7 @@ public static class SentryAmmoPolicy
 			return false;
 		}
 
-		if (float.IsNaN(cap) || float.IsInfinity(cap) || cap <= RelativeTolerance)
+		if (float.IsNaN(cap) || float.IsInfinity(cap) || cap <= Tolerance)
 		{
 			return false;
 		}

@@ -327,13 +327,13 @@ public static class SentryBadgePlacement
 
         // Mirror case: the box's right edge sits gap before the block. Example: blockLeft 0, gap
         // 0.5, bearingRight 0.9 give origin -1.4 and, with bearingLeft 0.1, a box at -1.3..-0.5.
-        float localTarget = blockLeft - gap - bearingRight;
-        float probeLeft = localTarget + bearingLeft;
-        float probeRight = localTarget + bearingRight;
-        if (!Finite(localTarget) || probeLeft < spaceLeft - Tolerance || probeRight > spaceRight + Tolerance) return false;
+        float leftTarget = blockLeft - gap - bearingRight;
+        float probeLeft = leftTarget + bearingLeft;
+        float probeRight = leftTarget + bearingRight;
+        if (!Finite(leftTarget) || probeLeft < spaceLeft - Tolerance || probeRight > spaceRight + Tolerance) return false;
         if (probeRight > blockLeft - gap + Tolerance) return false;
 
-        probeWorldX = localTarget;
+        probeWorldX = leftTarget;
         return true;
     }
 

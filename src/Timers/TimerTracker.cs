@@ -94,8 +94,8 @@ public sealed class TimerTracker
         // Scanner state unknown and not cancelled: hold only an existing READY row.
         if (_kind == TimerKind.ScannerRecharge && !sample.ScannerStateKnown && !sample.Cancelled)
         {
-            var fresh = !float.IsNaN(sample.Now) && !float.IsInfinity(sample.Now);
-            if (_ready && (!fresh || sample.Now < _readyUntil))
+            var nowFinite = !float.IsNaN(sample.Now) && !float.IsInfinity(sample.Now);
+            if (_ready && (!nowFinite || sample.Now < _readyUntil))
             {
                 return TimerRowView.Completed(_policy.ReadyText);
             }
@@ -317,14 +317,11 @@ public sealed class TimerTracker
                 TimerKind.ScannerRecharge => scannerDone,
                 _ => false
             };
-            // The watched flag is copied before the session fields are cleared, so Complete still
-            // sees how this session started.
-            var watchedCharge = _watchedStart;
             _inSession = false;
             _overrunHidden = false;
             if (completed)
             {
-                return Complete(now, watchedCharge);
+                return Complete(now, _watchedStart);
             }
             SuppressedCompletions++;
             return TimerRowView.Hidden;
