@@ -455,13 +455,13 @@ internal static class MapSentryAmmoOverlay
         }
 
         float instanceAmmo = 0f;
-        bool amount;
-        // A throwing `Ammo` getter is recorded as `amount = false` and not propagated.
+        bool ammoAvailable;
+        // A throwing `Ammo` getter is recorded as `ammoAvailable = false` and not propagated.
         // `ClassifyAmmoRead` then turns it into a failure reason.
-        try { instanceAmmo = sentry.Ammo; amount = true; }
-        catch { instanceAmmo = 0f; amount = false; }
+        try { instanceAmmo = sentry.Ammo; ammoAvailable = true; }
+        catch { instanceAmmo = 0f; ammoAvailable = false; }
 
-        MapSentryAmmoRead read = MapSentryAmmoPolicy.ClassifyAmmoRead(amount, instanceAmmo);
+        MapSentryAmmoRead read = MapSentryAmmoPolicy.ClassifyAmmoRead(ammoAvailable, instanceAmmo);
         if (read != MapSentryAmmoRead.Known)
         {
             state.HideLabels();
@@ -473,7 +473,7 @@ internal static class MapSentryAmmoOverlay
         // The first argument is always true here, because the branch above has already returned
         // for every read that is not `Known`.
         if (!MapSentryAmmoPolicy.TrySelectAmmo(
-                amount && read == MapSentryAmmoRead.Known,
+                ammoAvailable && read == MapSentryAmmoRead.Known,
                 instanceAmmo, out float ammo, out MapSentryAmmoSource ammoSource))
         {
             state.HideLabels();
@@ -573,8 +573,7 @@ internal static class MapSentryAmmoOverlay
             columnRight = measuredSlimRight;
         }
 
-        // Defensive retirement of the rejected overlay path for any rows
-        // inventory a prior build may have created.
+        // Count and percent labels an earlier build may have left on this row are hidden.
         state.CountLabel?.Hide();
         state.PercentLabel?.Hide();
 
@@ -968,8 +967,7 @@ internal static class MapSentryAmmoOverlay
         {
             // The numeric `Lookup` is the owner key in the diagnostic lines. A throwing read gives
             // "unknown", and a null owner gives "none".
-            ulong lookup = owner.Lookup;
-            return lookup.ToString();
+            return owner.Lookup.ToString();
         }
         catch { return "unknown"; }
     }

@@ -569,13 +569,13 @@ internal sealed class NativeAmmoFieldWriter
             // A zero or near-zero scale would make the division in the local X calculation blow
             // up, so such a placement is skipped.
             if (!IsFinite(parentScale) || parentScale <= 0.0001f) return;
-            var wl = rect.rect;
+            var localRect = rect.rect;
             // World position of the rect's right edge at its vertical center.
-            var progress = _bound.transform.TransformPoint(new Vector3(wl.xMax, wl.center.y, 0f));
-            if (!IsFinite(progress.x)) return;
+            var worldRightEdge = _bound.transform.TransformPoint(new Vector3(localRect.xMax, localRect.center.y, 0f));
+            if (!IsFinite(worldRightEdge.x)) return;
             // Example: anchored x 10, current right edge at world 4.0, target 5.0, parent scale
             // 0.01 gives 10 + 1.0 / 0.01 = 110.
-            float localX = rect.anchoredPosition.x + (targetWorldRight - progress.x) / parentScale;
+            float localX = rect.anchoredPosition.x + (targetWorldRight - worldRightEdge.x) / parentScale;
             if (!IsFinite(localX)) return;
             // Only the first call records the game's position, so later retargets still restore
             // the original placement.

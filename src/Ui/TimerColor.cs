@@ -92,16 +92,16 @@ public readonly struct TimerColor
         {
             return false;
         }
-        if (!float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var a) ||
-            !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var botB) ||
-            !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var c))
+        if (!float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var red) ||
+            !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var green) ||
+            !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var blue))
         {
             return false;
         }
         // One channel above 1 switches all three to the 0-255 scale: '255,128,0' gives (1, about
         // 0.502, 0), while '1,1,1' stays (1,1,1); negative channels clamp to 0.
-        var scale = a > 1f || botB > 1f || c > 1f ? 1f / 255f : 1f;
-        color = new TimerColor(Clamp01(a * scale), Clamp01(botB * scale), Clamp01(c * scale));
+        var scale = red > 1f || green > 1f || blue > 1f ? 1f / 255f : 1f;
+        color = new TimerColor(Clamp01(red * scale), Clamp01(green * scale), Clamp01(blue * scale));
         return true;
     }
 

@@ -488,13 +488,13 @@ internal static partial class TimerController
                     melee != null);
                 // Only the two bind verdicts yield an item; every other verdict leads to detaching
                 // after the row's grace.
-                ItemEquippable cast = verdict switch
+                ItemEquippable boundItem = verdict switch
                 {
                     SlotItemVerdict.BindHolderMelee => melee,
                     SlotItemVerdict.BindBackpack => probe.Item,
                     _ => null
                 };
-                if (!TimerSlotRow.IsAlive(cast))
+                if (!TimerSlotRow.IsAlive(boundItem))
                 {
                     // Grace before dismantling so a transient detach does not flash the estimate.
                     if (row.HoldThroughItemLoss(renderTime)) continue;
@@ -504,7 +504,7 @@ internal static partial class TimerController
                 }
                 row.NoteItemPresent();
                 // Bind whenever pointer or kind changes.
-                BindItem(row, cast);
+                BindItem(row, boundItem);
             }
             catch (Exception error)
             {
@@ -756,7 +756,7 @@ internal static partial class TimerController
         if (!Plugin.KindEnabled(TimerKind.ScannerRecharge))
         {
             row.ScannerLogActive = false;
-            row.Tracker?.Reset();
+            row.Tracker.Reset();
             return;
         }
         if (row.Item == null || !TimerSlotRow.IsAlive(row.Item)) return;
@@ -1004,15 +1004,15 @@ internal static partial class TimerController
         // A local audience speaks on the local player's voice only; otherwise the line is handed to the
         // game's voice system for everyone.
         if (local
-                ? Audio.CharacterVoice.TrySpeakLocally(_player, voiceId, out var localWhy)
-                : Audio.CharacterVoice.TrySpeakToEveryone(_player, voiceId, out localWhy))
+                ? Audio.CharacterVoice.TrySpeakLocally(_player, voiceId, out var why)
+                : Audio.CharacterVoice.TrySpeakToEveryone(_player, voiceId, out why))
         {
             if (_log.HasInfoBudget)
                 _log.Info($"[sound] slot {row.Slot} voice cue '{entry.EventName}' {(local ? "said on the local voice." : "handed to the game voice system.")}");
             return true;
         }
         if (_log.HasWarnBudget)
-            _log.Warn($"[sound] slot {row.Slot} voice cue '{entry.EventName}' unavailable ({localWhy}); using the native ready event.");
+            _log.Warn($"[sound] slot {row.Slot} voice cue '{entry.EventName}' unavailable ({why}); using the native ready event.");
         return false;
     }
 
@@ -1041,10 +1041,10 @@ internal static partial class TimerController
         {
             var player = _player;
             // Prefer the player's own sound player; fall back to the global post below.
-            var posting2d = player == null ? null : player.Sound;
-            if (posting2d != null)
+            var sound = player == null ? null : player.Sound;
+            if (sound != null)
             {
-                posting2d.Post(eventId, true);
+                sound.Post(eventId, true);
                 posted = true;
             }
         }

@@ -82,9 +82,9 @@ internal static class TimerLayout
     public static float PointAnchorY(float min, float max, float pivot) => min + (max - min) * pivot;
 
     /// <summary>The x of an anchor point inside the parent rect, in the parent's local space.</summary>
-    public static float AnchorReferenceLocalX(float parentXMin, float parentWidth, float pivotX)
+    public static float AnchorReferenceLocalX(float parentXMin, float parentWidth, float anchorX)
     {
-        return parentXMin + parentWidth * pivotX;
+        return parentXMin + parentWidth * anchorX;
     }
 
     /// <summary>

@@ -1109,7 +1109,7 @@ internal sealed partial class TimerSlotRow
             Rect parentRect = parent.rect;
             // The label has a point anchor, so anchorMin is the anchor reference point within the
             // parent rect.
-            Vector2 pivot = _labelRect.anchorMin;
+            Vector2 anchorPoint = _labelRect.anchorMin;
 
             return TimerLayout.TryPlaceLeftEdge(
                 columnWorldX,
@@ -1117,7 +1117,7 @@ internal sealed partial class TimerSlotRow
                 parent.lossyScale.x,
                 parentRect.xMin,
                 parentRect.width,
-                pivot.x,
+                anchorPoint.x,
                 out anchoredX);
         }
         catch
@@ -1148,7 +1148,7 @@ internal sealed partial class TimerSlotRow
             }
 
             Rect parentRect = parent.rect;
-            Vector2 pivot = _labelRect.anchorMin;
+            Vector2 anchorPoint = _labelRect.anchorMin;
 
             // Measured label width when possible, otherwise the estimated cell width.
             float glyphWidth;
@@ -1174,7 +1174,7 @@ internal sealed partial class TimerSlotRow
                 nativeEdgeLocal = TimerLayout.LabelAnchoredX(nativeAnchoredX, nativeBounds.width, nativePivotX, 0.0f);
             }
 
-            float refX = TimerLayout.AnchorReferenceLocalX(parentRect.xMin, parentRect.width, pivot.x);
+            float refX = TimerLayout.AnchorReferenceLocalX(parentRect.xMin, parentRect.width, anchorPoint.x);
             // The right edge of our label sits gap units left of the native text. For example, a
             // native edge at 100, a gap of 4, a width of 30 and a reference of 0 give an anchored
             // x of 66.
@@ -1282,7 +1282,7 @@ internal sealed partial class TimerSlotRow
 
         // The compact "--" text is too short to give a useful glyph height. It only applies the
         // current scale and clears the measurements.
-        if (_text == CompactStaminaText)
+        if (_text == TimerRowView.PendingText)
         {
             _nativeGlyphHeight = 0.0f;
             _labelGlyphHeight = 0.0f;
@@ -1313,7 +1313,7 @@ internal sealed partial class TimerSlotRow
             // The scale only grows, and only for ratios above 1.001, which avoids oscillation.
             // With a scale of 1 and a ratio of 1.25 the result is 1.25. Repeated growth is capped
             // at MaximumFontScale, which is 8.
-            if (glyphRatio > 1.001f)
+            if (glyphRatio > 1f + FontScaleEpsilon)
             {
                 float nextScale = _fontScale * glyphRatio;
                 _fontScale = nextScale > MaximumFontScale ? MaximumFontScale : nextScale;
@@ -2195,7 +2195,6 @@ internal sealed partial class TimerSlotRow
     private const int LogNever = -1;
     private const int HasCharacters = 1;
     private const int HasVertices = 2;
-    private const string CompactStaminaText = "--";
 
     private static string F(float value)
     {
