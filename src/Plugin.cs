@@ -101,7 +101,7 @@ public sealed class Plugin : BasePlugin
     /// </summary>
     internal static ReadyCueAudience Audience => ResolveAudience(ReadyCueAudienceSetting, "ReadyCueAudience");
     internal static ReadyCueAudience AlarmDoorAudience => ResolveAudience(AlarmDoorCallAudienceSetting,
-        "AlarmDoorCallAudience");
+        AlarmDoorCallPolicy.AudienceKey);
     // Read from the config file first, falling back to the typed entry.
     internal static bool AlarmDoorCallEnabled
     {
@@ -113,7 +113,7 @@ public sealed class Plugin : BasePlugin
             {
                 var path = Instance == null || Instance.Config == null ? null : Instance.Config.ConfigFilePath;
                 if (!string.IsNullOrEmpty(path) && File.Exists(path) &&
-                    AlarmDoorCallPolicy.TryReadFlagFromIni(File.ReadAllText(path), "AlarmDoorCall", out var flag))
+                    AlarmDoorCallPolicy.TryReadFlagFromIni(File.ReadAllText(path), AlarmDoorCallPolicy.FlagKey, out var flag))
                 {
                     return flag;
                 }
@@ -139,9 +139,9 @@ public sealed class Plugin : BasePlugin
         {
             var path = Instance == null || Instance.Config == null ? null : Instance.Config.ConfigFilePath;
             if (!string.IsNullOrEmpty(path) && File.Exists(path) &&
-                ReadyCueAudiencePolicy.TryReadFromIni(File.ReadAllText(path), iniKey, out var nested))
+                ReadyCueAudiencePolicy.TryReadFromIni(File.ReadAllText(path), iniKey, out var fromFile))
             {
-                return nested;
+                return fromFile;
             }
         }
         catch
@@ -320,16 +320,16 @@ public sealed class Plugin : BasePlugin
             Log.LogWarning("Harmony patching failed; timers stay disabled this session: " + ex.Message);
         }
 
-        string alarmDoorCall;
+        string alarmDoorFailure;
         // The alarm-door hooks use the same Harmony instance but are attached separately, so their
         // failure, reported either as a returned reason string or as an exception, leaves the
         // timers running.
         try
         {
-            alarmDoorCall = Patches.AlarmDoorCallPatches.Apply(harmony);
-            if (alarmDoorCall != null)
+            alarmDoorFailure = Patches.AlarmDoorCallPatches.Apply(harmony);
+            if (alarmDoorFailure != null)
             {
-                Log.LogWarning("[call] the alarm-door hooks could not be attached (" + alarmDoorCall
+                Log.LogWarning("[call] the alarm-door hooks could not be attached (" + alarmDoorFailure
                     + "); everything else still works.");
             }
         }
@@ -435,8 +435,8 @@ public sealed class Plugin : BasePlugin
     internal static void Refresh()
     {
         _policy = TimerPolicy.Sanitized(
-            ReadyHoldSeconds == null ? 0.6f : ReadyHoldSeconds.Value,
-            OverrunGraceSeconds == null ? 2.5f : OverrunGraceSeconds.Value,
+            ReadyHoldSeconds == null ? TimerPolicy.DefaultReadyHoldSeconds : ReadyHoldSeconds.Value,
+            OverrunGraceSeconds == null ? TimerPolicy.DefaultOverrunGraceSeconds : OverrunGraceSeconds.Value,
             true, "READY", 1);
 
         if (ReadyColor == null || !TimerColor.TryParse(ReadyColor.Value, out var color))
@@ -506,7 +506,7 @@ public sealed class Plugin : BasePlugin
             return 0u;
         }
         var upper = name.Trim().ToUpperInvariant();
-        if (upper == "PLAY_CL_SCAN")
+        if (upper == ReadySoundSymbols.PlayerVoiceScan)
         {
             return AK.EVENTS.PLAY_CL_SCAN;
         }

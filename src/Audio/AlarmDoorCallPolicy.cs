@@ -14,7 +14,7 @@ namespace SelroTra.EquipmentTimers.Audio;
 public static class AlarmDoorCallPolicy
 {
     /// <summary>INI key for the call audience.</summary>
-    public const string ConfigKey = "AlarmDoorCallAudience";
+    public const string AudienceKey = "AlarmDoorCallAudience";
 
     /// <summary>INI key for the master switch (default on).</summary>
     public const string FlagKey = "AlarmDoorCall";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using StringComparer = System.StringComparer;
 
 namespace SelroTra.EquipmentTimers.Audio
 {

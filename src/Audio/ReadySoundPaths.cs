@@ -1,6 +1,5 @@
 using System.IO;
 
-using IOPath = System.IO.Path;
 using StringComparison = System.StringComparison;
 using StringBuilder = System.Text.StringBuilder;
 
@@ -156,14 +155,14 @@ namespace SelroTra.EquipmentTimers.Audio
             }
             try
             {
-                var root = IOPath.GetFullPath(audioRoot);
-                var combined = IOPath.GetFullPath(IOPath.Combine(root,
-                    normalized.Replace('/', IOPath.DirectorySeparatorChar)));
+                var root = Path.GetFullPath(audioRoot);
+                var combined = Path.GetFullPath(Path.Combine(root,
+                    normalized.Replace('/', Path.DirectorySeparatorChar)));
                 // The separator is appended so a sibling like Audio2 does not pass a prefix test
                 // against Audio.
-                var prefix = root.EndsWith(IOPath.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+                var prefix = root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
                     ? root
-                    : root + IOPath.DirectorySeparatorChar;
+                    : root + Path.DirectorySeparatorChar;
                 // A last check after GetFullPath, in case normalization or the platform still
                 // moves the path outside the root.
                 if (!combined.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))

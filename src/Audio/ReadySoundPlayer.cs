@@ -5,7 +5,6 @@ using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 using Object = UnityEngine.Object;
-using StringComparer = System.StringComparer;
 using HideFlags = UnityEngine.HideFlags;
 
 namespace SelroTra.EquipmentTimers.Audio
@@ -18,13 +17,9 @@ namespace SelroTra.EquipmentTimers.Audio
     internal static class ReadySoundPlayer
     {
         /// <summary>
-        /// At most six live clips; older ones are retired, not destroyed right away.
-        /// </summary>
-        private const int MaxCachedClips = 6;
-        /// <summary>
         /// Caps warning keys at 24, after which ShouldWarn always returns false.
         /// </summary>
-        private const int MaxWarnedFiles = 24;
+        private const int MaxWarnedKeys = 24;
 
         private static GameObject _host;
         private static AudioSource _source;
@@ -65,7 +60,7 @@ namespace SelroTra.EquipmentTimers.Audio
         {
             if (string.IsNullOrEmpty(key))
                 return false;
-            if (Warned.Count >= MaxWarnedFiles)
+            if (Warned.Count >= MaxWarnedKeys)
                 return false;
             return Warned.Add(key);
         }
@@ -166,7 +161,7 @@ namespace SelroTra.EquipmentTimers.Audio
         static void EvictToCapacity()
         {
             // The Count check stops the loop even if the policy keeps reporting overflow.
-            while (ClipRetentionPolicy.IsOverCapacity(Cache.Count, MaxCachedClips) && Cache.Count > 0)
+            while (ClipRetentionPolicy.IsOverCapacity(Cache.Count, ClipRetentionPolicy.MaxCachedClips) && Cache.Count > 0)
             {
                 string oldestKey = null;
                 long oldest = long.MaxValue;

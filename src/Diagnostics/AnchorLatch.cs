@@ -1,5 +1,5 @@
 /*
- * Decides when a newly seen local player pointer may replace the held one. ShouldAdopt only
+ * Decides when a newly seen anchor (label) pointer may replace the held one. ShouldAdopt only
  * reports a decision and never changes the held value, so a caller must call Commit or Hold after
  * a true result. A pending start time records when a differing candidate was first seen while the
  * held pointer was unusable. It is cleared whenever the held pointer is confirmed, kept or
@@ -8,7 +8,7 @@
 namespace SelroTra.EquipmentTimers.Diagnostics;
 
 /// <summary>
-/// Latch for the adopted local player pointer. A different pointer replaces the held one
+/// Latch for the adopted anchor (label) pointer. A different pointer replaces the held one
 /// only while the held one is unusable: at once when the caller knows it is inactive, or
 /// after it has stayed unusable for the hold window. Pure timing logic; a non-finite now
 /// never holds back a replacement.
