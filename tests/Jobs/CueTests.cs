@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EquipmentTimers.Tests;
 
-// J8: the ready cue chosen by Assets/Audio/ready-sounds.json beside the plug-in DLL.
+// The ready cue chosen by Assets/Audio/ready-sounds.json beside the plug-in DLL.
 public class CueTests
 {
     private static byte[] Wav16Mono(int samples)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace EquipmentTimers.Tests;
 
-// J2-J5 and J11: the timer rows beside the native equipment names.
+// The timer rows beside the native equipment names.
 public class HudTests
 {
     private const float Frame = GameHost.FrameSeconds;

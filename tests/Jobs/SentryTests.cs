@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EquipmentTimers.Tests;
 
-// J6 and J7: the sentry's ammo on the HUD row and on the map page.
+// The sentry's ammo on the HUD row and on the map page.
 public class SentryTests
 {
     [Fact]

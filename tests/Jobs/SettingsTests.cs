@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EquipmentTimers.Tests;
 
-// J9 and J10: the alarm-door call and settings changed while the game runs.
+// The alarm-door call and settings changed while the game runs.
 public class SettingsTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EquipmentTimers.Tests;
 
-// J1: start and stop.
+// Start and stop.
 public class StartTests
 {
     private static readonly string[] Keys =
